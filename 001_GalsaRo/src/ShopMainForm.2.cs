@@ -395,6 +395,8 @@ namespace GalsaRo
 
         private void OnShopFormLoad(object sender, EventArgs e)
         {
+            // Mono raises Load again each time ShowInTaskbar recreates the window: run once.
+            Load -= OnShopFormLoad;
             StartWakeListener();
             if (clockTimer != null) clockTimer.Start();
             InitializeWebViewAsync();
@@ -902,8 +904,9 @@ namespace GalsaRo
 
         private void MinimizeToTray(bool fromCloseButton)
         {
-            this.Hide();
+            // ShowInTaskbar comes first: under Mono its change recreates the window, undoing Hide().
             this.ShowInTaskbar = false;
+            this.Hide();
             // The balloon tip appears at most once per run, and only when the window is hidden by
             // the close button.
             if (fromCloseButton && !shownTrayTipOnce && trayIcon != null)
