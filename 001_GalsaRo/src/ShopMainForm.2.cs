@@ -386,7 +386,7 @@ namespace GalsaRo
             btnInstall.Font = new Font("Malgun Gothic", 10f, FontStyle.Bold);
             btnInstall.Cursor = Cursors.Hand;
             btnInstall.Click += delegate {
-                try { Process.Start("https://go.microsoft.com/fwlink/p/?LinkId=2124703"); } catch { }
+                try { OpenInDefaultBrowser("https://go.microsoft.com/fwlink/p/?LinkId=2124703"); } catch { }
             };
 
             pnlWebFallback.Controls.Add(lblFallback);
@@ -405,9 +405,12 @@ namespace GalsaRo
             // still loads the shop in the background.
             if (startInTray)
             {
-                this.WindowState = FormWindowState.Minimized;
+                // Under Mono, ShowInTaskbar recreates the window, which never maps once minimized.
                 this.ShowInTaskbar = false;
+                this.WindowState = FormWindowState.Minimized;
                 this.Hide();
+                // Mono shows the window once Load returns, so the hide is repeated after that.
+                this.BeginInvoke((MethodInvoker)this.Hide);
             }
         }
 
@@ -591,7 +594,7 @@ namespace GalsaRo
 
                 // Opening the URL through the shell sends it to the default browser. A true return
                 // makes the caller cancel the in-app navigation.
-                Process.Start(oauthUrl);
+                OpenInDefaultBrowser(oauthUrl);
                 return true;
             }
             catch
@@ -601,6 +604,14 @@ namespace GalsaRo
                 StopActiveAuthListener(null);
                 return false;
             }
+        }
+
+        private static void OpenInDefaultBrowser(string url)
+        {
+            // Mono's shell execute hands no URL to the desktop's opener, so there xdg-open is
+            // called by name.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", "\"" + url + "\"");
+            else Process.Start(url);
         }
 
         private void RunLoopbackAuthWait(TcpListener listener, string expectedNonce, string authority)
