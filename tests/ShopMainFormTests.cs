@@ -196,7 +196,7 @@ namespace Program.Tests
                 .SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "트레이 숨김");
             hide.PerformClick();
             Ui.Pump(200);
-            Assert.False(form.Visible);
+            Assert.False(Ui.OnScreen(form));
             Assert.False(form.ShowInTaskbar);
             Assert.False(Ui.Get<bool>(form, "shownTrayTipOnce"));
 
@@ -205,7 +205,7 @@ namespace Program.Tests
             Assert.True(form.Visible);
             form.Close();
             Ui.Pump(200);
-            Assert.False(form.Visible);
+            Assert.False(Ui.OnScreen(form));
             Assert.False(form.IsDisposed);
             Assert.True(tray.Visible);
             Assert.True(Ui.Get<bool>(form, "shownTrayTipOnce"));
@@ -264,7 +264,7 @@ namespace Program.Tests
         {
             Start(startInTray: true);
             Ui.Pump(300);
-            Assert.False(form.Visible);
+            Assert.False(Ui.OnScreen(form));
             Ui.Call(form, "RestoreFromTray");
             Ui.Pump(300);
             Assert.True(form.Visible);

@@ -28,6 +28,14 @@ namespace Program.Tests
             while (watch.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
         }
 
+        /// <summary>Whether Mono's X11 backend has the window mapped, which Visible does not always tell.</summary>
+        public static bool OnScreen(Control control)
+        {
+            Type hwnd = typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd");
+            object window = hwnd.GetMethod("ObjectFromHandle", Any).Invoke(null, new object[] { control.Handle });
+            return (bool)hwnd.GetProperty("Mapped", Any).GetValue(window);
+        }
+
         public static T Get<T>(object target, string name) => (T)Field(target, name).GetValue(target is Type ? null : target);
 
         public static void Set(object target, string name, object value) => Field(target, name).SetValue(target is Type ? null : target, value);
