@@ -192,23 +192,28 @@ namespace Program.Tests
         {
             Start();
             var tray = Ui.Get<NotifyIcon>(form, "trayIcon");
+            int balloons = 0;
+            tray.BalloonTipShown += delegate { balloons++; };
             var hide = Ui.Get<Panel>(form, "pnlRibbon").Controls.OfType<FlowLayoutPanel>()
                 .SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "트레이 숨김");
             hide.PerformClick();
             Ui.Pump(200);
             Assert.False(Ui.OnScreen(form));
             Assert.False(form.ShowInTaskbar);
-            Assert.False(Ui.Get<bool>(form, "shownTrayTipOnce"));
+            Assert.Equal(0, balloons);
 
-            Ui.Call(form, "RestoreFromTray");
-            Ui.Pump(200);
-            Assert.True(form.Visible);
-            form.Close();
-            Ui.Pump(200);
-            Assert.False(Ui.OnScreen(form));
+            for (int i = 0; i < 2; i++)
+            {
+                Ui.Call(form, "RestoreFromTray");
+                Ui.Pump(200);
+                Assert.True(Ui.OnScreen(form));
+                form.Close();
+                Ui.Pump(200);
+                Assert.False(Ui.OnScreen(form));
+            }
+            Assert.Equal(1, balloons);
             Assert.False(form.IsDisposed);
             Assert.True(tray.Visible);
-            Assert.True(Ui.Get<bool>(form, "shownTrayTipOnce"));
 
             var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
             Ui.Call(form, "OnShopFormClosing", form, shutdown);
