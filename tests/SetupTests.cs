@@ -62,6 +62,17 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void WizardOffersTheDefaultFolderAndReportsTheMissingRuntime()
+        {
+            setup = new ShopSetupForm(Ui.Get<string>(typeof(ObdaFen.Program), "ResourceName"));
+            setup.Show();
+            Assert.Equal(Path.Combine(LocalAppData, "PrireDor"), Ui.Get<TextBox>(setup, "txtInstallDir").Text);
+            // No WebView2 runtime is registered here.
+            Assert.StartsWith("⚠ Windows 기본 화면 구성요소 1회 설치가 필요합니다", Ui.Get<Label>(setup, "lblEnvStatus").Text);
+            Assert.True(new[] { "chkDesktop", "chkStartMenu", "chkLaunchAfter" }.All(name => Ui.Get<CheckBox>(setup, name).Checked));
+        }
+
+        [Fact]
         public void InstallExtractsThePayloadAndRegistersTheUninstaller()
         {
             Install("   ");
