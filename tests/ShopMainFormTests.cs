@@ -228,21 +228,17 @@ namespace Program.Tests
             Ui.Call(form, "MinimizeToTray", false);
             TrayItem("빠른발주 열기").PerformClick();
             Ui.Pump(200);
-            Assert.True(form.Visible);
+            Assert.True(Ui.OnScreen(form));
 
-            Ui.Call(form, "MinimizeToTray", false);
-            TrayItem("장바구니 열기").PerformClick();
-            Ui.Pump(200);
-            Assert.True(form.Visible);
-            Assert.Equal(Shop + "/cart", Url);
-            Assert.Equal(Highlight, Tab("cart").BackColor);
-
-            Ui.Call(form, "MinimizeToTray", false);
-            TrayItem("바로가기").PerformClick();
-            Ui.Pump(200);
-            Assert.True(form.Visible);
-            Assert.Equal(Shop + "/quick-order", Url);
-            Assert.Equal(Highlight, Tab("quick").BackColor);
+            foreach (var (item, key, path) in new[] { ("장바구니 열기", "cart", "/cart"), ("바로가기", "quick", "/quick-order") })
+            {
+                Ui.Call(form, "MinimizeToTray", false);
+                TrayItem(item).PerformClick();
+                Ui.Pump(200);
+                Assert.True(Ui.OnScreen(form));
+                Assert.Equal(Shop + path, Url);
+                Assert.Equal(Highlight, Tab(key).BackColor);
+            }
 
             var tray = Ui.Get<NotifyIcon>(form, "trayIcon");
             TrayItem("완전 종료").PerformClick();
