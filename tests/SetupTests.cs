@@ -39,11 +39,17 @@ namespace Program.Tests
             return Process.Start(psi);
         }
 
-        /// <summary>The wizard as Program opens it, with its folder set and 설치 시작 clicked.</summary>
-        private void Install(string folder, bool launchAfter = false)
+        /// <summary>The wizard as Program opens it.</summary>
+        private void OpenWizard()
         {
             setup = new ShopSetupForm(Ui.Get<string>(typeof(ObdaFen.Program), "ResourceName"));
             setup.Show();
+        }
+
+        /// <summary>The wizard with its folder set and 설치 시작 clicked.</summary>
+        private void Install(string folder, bool launchAfter = false)
+        {
+            OpenWizard();
             Ui.Get<TextBox>(setup, "txtInstallDir").Text = folder;
             Ui.Get<CheckBox>(setup, "chkLaunchAfter").Checked = launchAfter;
             Ui.Get<Button>(setup, "btnInstall").PerformClick();
@@ -64,8 +70,7 @@ namespace Program.Tests
         [Fact]
         public void WizardOffersTheDefaultFolderAndReportsTheMissingRuntime()
         {
-            setup = new ShopSetupForm(Ui.Get<string>(typeof(ObdaFen.Program), "ResourceName"));
-            setup.Show();
+            OpenWizard();
             Assert.Equal(Path.Combine(LocalAppData, "PrireDor"), Ui.Get<TextBox>(setup, "txtInstallDir").Text);
             // No WebView2 runtime is registered here.
             Assert.StartsWith("⚠ Windows 기본 화면 구성요소 1회 설치가 필요합니다", Ui.Get<Label>(setup, "lblEnvStatus").Text);
