@@ -315,7 +315,12 @@ namespace Program.Tests
             string nonce = match.Groups[2].Value;
 
             Ui.Call(form, "MinimizeToTray", false);
-            Assert.StartsWith("HTTP/1.1 404 Not Found", Request(port, "/galtaria-auth?ticket=t1&nonce=" + nonce.ToUpperInvariant()));
+            // A browser's spare connection that sends no request must not end the listener.
+            using (var spare = new TcpClient())
+            {
+                spare.Connect(IPAddress.Loopback, port);
+                Assert.StartsWith("HTTP/1.1 404 Not Found", Request(port, "/galtaria-auth?ticket=t1&nonce=" + nonce.ToUpperInvariant()));
+            }
             Assert.StartsWith("HTTP/1.1 404 Not Found", Request(port, "/other?ticket=t1&nonce=" + nonce));
             Assert.StartsWith("HTTP/1.1 200 OK", Request(port, "/galtaria-auth?ticket=t+1%2B2&nonce=" + nonce));
             Ui.PumpUntil(() => WebView.CoreWebView2.Source == Shop + "/api/auth/desktop-claim?ticket=t%201%2B2");

@@ -646,58 +646,66 @@ namespace GalsaRo
                         continue;
                     }
 
-                    using (TcpClient client = listener.AcceptTcpClient())
+                    // A connection that fails, such as a browser's spare one that sends no request
+                    // until the read times out, is dropped and the loop waits for the next one.
+                    try
                     {
-                        // Each read on the callback connection waits at most 3 seconds.
-                        client.ReceiveTimeout = 3000;
-                        NetworkStream ns = client.GetStream();
-                        
-                        using (StreamReader sr = new StreamReader(ns, Encoding.ASCII))
+                        using (TcpClient client = listener.AcceptTcpClient())
                         {
-                            string reqLine = sr.ReadLine() ?? "";
-                            string line;
-                            // Headers are read and discarded up to the blank line. End of stream
-                            // returns null, which also stops the loop.
-                            do { line = sr.ReadLine(); } while (!string.IsNullOrEmpty(line));
-
-                            // A request line such as "GET /galtaria-auth?ticket=t&nonce=n HTTP/1.1"
-                            // yields the target in parts[1]. A malformed line defaults to "/",
-                            // which gets the 404 reply.
-                            string[] parts = reqLine.Split(new char[] { ' ' });
-                            string reqTarget = (parts.Length >= 2) ? parts[1] : "/";
-
-                            if (reqTarget.StartsWith("/galtaria-auth", StringComparison.OrdinalIgnoreCase))
+                            // Each read on the callback connection waits at most 3 seconds.
+                            client.ReceiveTimeout = 3000;
+                            NetworkStream ns = client.GetStream();
+                        
+                            using (StreamReader sr = new StreamReader(ns, Encoding.ASCII))
                             {
-                                string ticket = ExtractQueryParam(reqTarget, "ticket");
-                                string nonce = ExtractQueryParam(reqTarget, "nonce");
+                                string reqLine = sr.ReadLine() ?? "";
+                                string line;
+                                // Headers are read and discarded up to the blank line. End of stream
+                                // returns null, which also stops the loop.
+                                do { line = sr.ReadLine(); } while (!string.IsNullOrEmpty(line));
 
-                                // The ticket must be non-empty and the nonce must match exactly
-                                // (ordinal). Otherwise the request falls through to the 404 reply
-                                // and the loop keeps waiting for another callback.
-                                if (!string.IsNullOrEmpty(ticket) && string.Equals(nonce, expectedNonce, StringComparison.Ordinal))
+                                // A request line such as "GET /galtaria-auth?ticket=t&nonce=n HTTP/1.1"
+                                // yields the target in parts[1]. A malformed line defaults to "/",
+                                // which gets the 404 reply.
+                                string[] parts = reqLine.Split(new char[] { ' ' });
+                                string reqTarget = (parts.Length >= 2) ? parts[1] : "/";
+
+                                if (reqTarget.StartsWith("/galtaria-auth", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    WriteLoopbackHtml(ns, 200, "dalriren 빠른발주 PC 로그인이 완료되었습니다!<br>이제 PC 앱에서 바로 이용하실 수 있습니다. (이 창은 닫으셔도 됩니다)");
-                                    
-                                    // The success page is written before the listener stops.
-                                    // Stopping the listener does not close the client that was
-                                    // already accepted.
-                                    StopActiveAuthListener(listener);
-                                    
-                                    string claimUrl = authority + "/api/auth/desktop-claim?ticket=" + Uri.EscapeDataString(ticket);
-                                    
-                                    // This runs on the background thread, so restoring and
-                                    // navigating are marshalled to the UI thread. SafeUiInvoke
-                                    // drops the call once the form is exiting or disposed.
-                                    SafeUiInvoke(() => {
-                                        RestoreFromTray();
-                                        NavigateWeb(claimUrl);
-                                    });
-                                    return;
-                                }
-                            }
+                                    string ticket = ExtractQueryParam(reqTarget, "ticket");
+                                    string nonce = ExtractQueryParam(reqTarget, "nonce");
 
-                            WriteLoopbackHtml(ns, 404, "잘못된 요청입니다.");
+                                    // The ticket must be non-empty and the nonce must match exactly
+                                    // (ordinal). Otherwise the request falls through to the 404 reply
+                                    // and the loop keeps waiting for another callback.
+                                    if (!string.IsNullOrEmpty(ticket) && string.Equals(nonce, expectedNonce, StringComparison.Ordinal))
+                                    {
+                                        WriteLoopbackHtml(ns, 200, "dalriren 빠른발주 PC 로그인이 완료되었습니다!<br>이제 PC 앱에서 바로 이용하실 수 있습니다. (이 창은 닫으셔도 됩니다)");
+                                    
+                                        // The success page is written before the listener stops.
+                                        // Stopping the listener does not close the client that was
+                                        // already accepted.
+                                        StopActiveAuthListener(listener);
+                                    
+                                        string claimUrl = authority + "/api/auth/desktop-claim?ticket=" + Uri.EscapeDataString(ticket);
+                                    
+                                        // This runs on the background thread, so restoring and
+                                        // navigating are marshalled to the UI thread. SafeUiInvoke
+                                        // drops the call once the form is exiting or disposed.
+                                        SafeUiInvoke(() => {
+                                            RestoreFromTray();
+                                            NavigateWeb(claimUrl);
+                                        });
+                                        return;
+                                    }
+                                }
+
+                                WriteLoopbackHtml(ns, 404, "잘못된 요청입니다.");
+                            }
                         }
+                    }
+                    catch (IOException)
+                    {
                     }
                 }
             }
@@ -910,6 +918,7 @@ namespace GalsaRo
                 MinimizeToTray(true);
                 return;
             }
+            isRealExit = true;
             CleanupOnExit();
         }
 
