@@ -39,6 +39,16 @@ namespace Program.Tests
             return Process.Start(psi);
         }
 
+        private static string Run(string file, string args)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string output = p.StandardOutput.ReadToEnd().Trim();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
         /// <summary>The wizard as Program opens it.</summary>
         private void OpenWizard()
         {
@@ -136,6 +146,33 @@ namespace Program.Tests
             }
             Assert.Equal(new[] { "WebView2Profile" }, Directory.GetFileSystemEntries(InstallDir).Select(Path.GetFileName));
             Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
+        }
+
+        [Fact]
+        public void UninstallWindowFromTheInstallFolderRemovesItOnceClosed()
+        {
+            Install(InstallDir);
+            // xdotool finds the uninstaller's window by the Latin part of its title, so the wizard's must be gone.
+            const string search = "search --maxdepth 1 --onlyvisible --name dalriren";
+            setup.Dispose();
+            Ui.PumpUntil(() => Run("xdotool", search) == "");
+            File.Copy(Path.Combine(BinDir, "PrireDorSetup.exe"), Path.Combine(InstallDir, "Uninstall.exe"), true);
+            Directory.CreateDirectory(LocalAppData);
+            using (Process p = Mono(Path.Combine(InstallDir, "Uninstall.exe"), "--uninstall", root))
+            {
+                // It clicks 제거 시작, then 완료, in the window's bottom right corner.
+                string window = "";
+                Ui.PumpUntil(() => (window = Run("xdotool", search)) != "");
+                string click = "mousemove --window " + window + " 431 286 click 1";
+                Run("xdotool", click);
+                Ui.PumpUntil(() => !File.Exists(Path.Combine(InstallDir, "PrireDor.exe")));
+                // The deferred step waits 2 seconds; it must not start while the window is open.
+                Ui.Pump(3000);
+                Assert.True(File.Exists(Path.Combine(InstallDir, "Uninstall.exe")));
+                Run("xdotool", click);
+                Assert.True(p.WaitForExit(10000));
+            }
+            Ui.PumpUntil(() => !Directory.Exists(InstallDir));
         }
 
         [Fact]

@@ -292,11 +292,12 @@ namespace ObdaFen
             }
             catch { }
 
-            // These are disabled before extraction so DoEvents cannot start a second install or
-            // change the target folder mid-run.
+            // These are disabled before extraction so DoEvents cannot start a second install,
+            // change the target folder or close the form mid-run.
             btnInstall.Enabled = false;
             btnBrowse.Enabled = false;
             txtInstallDir.Enabled = false;
+            btnCancel.Enabled = false;
 
             try
             {
@@ -433,6 +434,7 @@ namespace ObdaFen
                 btnInstall.Enabled = true;
                 btnBrowse.Enabled = true;
                 txtInstallDir.Enabled = true;
+                btnCancel.Enabled = true;
             }
         }
     }

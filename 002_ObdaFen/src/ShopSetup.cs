@@ -224,7 +224,9 @@ namespace ObdaFen
                     psi.WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                     psi.UseShellExecute = false;
                     psi.CreateNoWindow = true;
-                    Process.Start(psi);
+                    // cmd starts only when this process exits, so its wait and deletes cannot run
+                    // while the uninstall window is still open.
+                    AppDomain.CurrentDomain.ProcessExit += delegate { Process.Start(psi); };
                 }
                 else if (File.Exists(uninstallExePath))
                 {
