@@ -65,6 +65,15 @@ namespace Program.Tests
             Ui.Get<Button>(setup, "btnInstall").PerformClick();
         }
 
+        /// <summary>An install whose Uninstall.exe is this build's setup, as a separate process can run it.</summary>
+        private void InstallWithUninstaller()
+        {
+            Install(InstallDir);
+            // The wizard copies the running setup to Uninstall.exe; here the test host runs it.
+            File.Copy(Path.Combine(BinDir, "PrireDorSetup.exe"), Path.Combine(InstallDir, "Uninstall.exe"), true);
+            Directory.CreateDirectory(LocalAppData);
+        }
+
         [Fact]
         public void VerifyChecksTheEmbeddedPayload()
         {
@@ -151,13 +160,11 @@ namespace Program.Tests
         [Fact]
         public void UninstallWindowFromTheInstallFolderRemovesItOnceClosed()
         {
-            Install(InstallDir);
+            InstallWithUninstaller();
             // xdotool finds the uninstaller's window by the Latin part of its title, so the wizard's must be gone.
             const string search = "search --maxdepth 1 --onlyvisible --name dalriren";
             setup.Dispose();
             Ui.PumpUntil(() => Run("xdotool", search) == "");
-            File.Copy(Path.Combine(BinDir, "PrireDorSetup.exe"), Path.Combine(InstallDir, "Uninstall.exe"), true);
-            Directory.CreateDirectory(LocalAppData);
             using (Process p = Mono(Path.Combine(InstallDir, "Uninstall.exe"), "--uninstall", root))
             {
                 // It clicks 제거 시작, then 완료, in the window's bottom right corner.
@@ -178,10 +185,7 @@ namespace Program.Tests
         [Fact]
         public void SilentUninstallFromTheInstallFolderRemovesIt()
         {
-            Install(InstallDir);
-            // The wizard copies the running setup to Uninstall.exe; here the test host runs it.
-            File.Copy(Path.Combine(BinDir, "PrireDorSetup.exe"), Path.Combine(InstallDir, "Uninstall.exe"), true);
-            Directory.CreateDirectory(LocalAppData);
+            InstallWithUninstaller();
             using (Process p = Mono(Path.Combine(InstallDir, "Uninstall.exe"), "--uninstall --quiet", root))
             {
                 p.WaitForExit();
