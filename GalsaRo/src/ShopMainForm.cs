@@ -296,8 +296,8 @@ namespace GalsaRo
 
             UpdateNavStyles();
 
-            Load += new EventHandler(OnShopFormLoad);
-            FormClosing += new FormClosingEventHandler(OnShopFormClosing);
+            Load += OnShopFormLoad;
+            FormClosing += OnShopFormClosing;
         }
 
         private void AddTab(FlowLayoutPanel host, string key, string label, string path)
@@ -439,7 +439,7 @@ namespace GalsaRo
                 // are assigned ahead of EnsureCoreWebView2Async.
                 webView.CreationProperties = props;
 
-                webView.CoreWebView2InitializationCompleted += new EventHandler<CoreWebView2InitializationCompletedEventArgs>(OnWebViewInitCompleted);
+                webView.CoreWebView2InitializationCompleted += OnWebViewInitCompleted;
                 
                 webView.NavigationStarting += (s, ev) => {
                     if (TryStartExternalBrowserOAuth(ev.Uri))

@@ -196,7 +196,7 @@ namespace ObdaFen
             btnInstall.ForeColor = Color.White;
             btnInstall.Font = new Font("Malgun Gothic", 9.5f, FontStyle.Bold);
             btnInstall.Cursor = Cursors.Hand;
-            btnInstall.Click += new EventHandler(OnInstallClicked);
+            btnInstall.Click += OnInstallClicked;
             footerPanel.Controls.Add(btnInstall);
 
             Controls.Add(footerPanel);
