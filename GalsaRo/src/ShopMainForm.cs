@@ -621,19 +621,12 @@ namespace GalsaRo
             {
                 while (!isRealExit && DateTime.UtcNow < endTime)
                 {
-                    bool stillActive = false;
+                    bool stillActive;
                     lock (authListenerLock)
                     {
                         // Reference identity decides ownership. A newer sign-in or a stop replaces
                         // or clears the field, which ends this loop on its next pass.
-                        if (activeAuthListener != listener)
-                        {
-                            stillActive = false;
-                        }
-                        else
-                        {
-                            stillActive = true;
-                        }
+                        stillActive = activeAuthListener == listener;
                     }
 
                     if (!stillActive) return;
@@ -667,7 +660,7 @@ namespace GalsaRo
                                 // A request line such as "GET /galtaria-auth?ticket=t&nonce=n HTTP/1.1"
                                 // yields the target in parts[1]. A malformed line defaults to "/",
                                 // which gets the 404 reply.
-                                string[] parts = reqLine.Split(new char[] { ' ' });
+                                string[] parts = reqLine.Split(' ');
                                 string reqTarget = (parts.Length >= 2) ? parts[1] : "/";
 
                                 if (reqTarget.StartsWith("/galtaria-auth", StringComparison.OrdinalIgnoreCase))
@@ -752,7 +745,7 @@ namespace GalsaRo
             int qIdx = reqTarget.IndexOf('?');
             if (qIdx < 0 || qIdx + 1 >= reqTarget.Length) return "";
             string queryString = reqTarget.Substring(qIdx + 1);
-            string[] pairs = queryString.Split(new char[] { '&' });
+            string[] pairs = queryString.Split('&');
             for (int i = 0; i < pairs.Length; i++)
             {
                 int eqIdx = pairs[i].IndexOf('=');
@@ -883,7 +876,6 @@ namespace GalsaRo
         private void StartWakeListener()
         {
             wakeListenerThread = new Thread(() => {
-                MethodInvoker ui = null;
                 while (!isRealExit)
                 {
                     try
@@ -893,13 +885,7 @@ namespace GalsaRo
                         // check can end the loop.
                         wakeEvent.WaitOne();
                         if (isRealExit) break;
-                        if (ui == null)
-                        {
-                            ui = delegate {
-                                RestoreFromTray();
-                            };
-                        }
-                        SafeUiInvoke(ui);
+                        SafeUiInvoke(RestoreFromTray);
                     }
                     catch { break; }
                 }
