@@ -208,8 +208,7 @@ namespace ObdaFen
 
         private void CheckRuntime()
         {
-            bool edgeDetected = DetectWebView2();
-            if (edgeDetected)
+            if (DetectWebView2())
             {
                 lblEnvStatus.Text = "✅ 이 PC에서 바로 설치하고 사용하실 수 있습니다";
                 lblEnvStatus.ForeColor = Color.FromArgb(5, 150, 105);
@@ -387,7 +386,7 @@ namespace ObdaFen
                     // This is a per-user uninstall entry, matching the default install folder
                     // under LocalApplicationData. CreateSubKey opens the key if it already exists,
                     // so a reinstall overwrites the values in place.
-                    using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\PrireDor"))
+                    using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(ShopUninstallMeta.RegUninstallPath))
                     {
                         if (regKey != null)
                         {
@@ -396,8 +395,8 @@ namespace ObdaFen
                             // bytes gives 2441 KB, while 300,000 bytes gives 292, which is raised
                             // to 800.
                             int sizeKb = Math.Max(800, (int)(totalBytes / 1024));
-                            regKey.SetValue("DisplayName", "dalriren 빠른발주 PC (GaltaRia Shop)");
-                            regKey.SetValue("DisplayVersion", "1.4.0");
+                            regKey.SetValue("DisplayName", ShopUninstallMeta.DisplayName);
+                            regKey.SetValue("DisplayVersion", ShopUninstallMeta.Version);
                             regKey.SetValue("Publisher", "soldero 주식회사 (GaltaRia)");
                             regKey.SetValue("DisplayIcon", iconPath);
                             regKey.SetValue("InstallLocation", dest);
